@@ -1164,7 +1164,7 @@ namespace PriviFen.App {
         /// than this instance; keys without a label are skipped. For example {A, Up, F5} gives A↑,
         /// since F5 has no entry. A null array throws in the foreach.
         /// </summary>
-        public string GetCustomizedKeysDisplayText(VirtualKey[] keys) {
+        public string GetCustomizedKeysDisplayText(params VirtualKey[] keys) {
             string displayText = string.Empty;
             var keyTexts = Configurations.Default.AllowedCustomizableKeys;
             foreach (var key in keys) {

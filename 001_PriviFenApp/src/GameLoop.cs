@@ -17,7 +17,6 @@ using Windows.Storage.Streams;
 using Windows.Storage.FileProperties;
 using Windows.Storage.AccessCache;
 using Windows.ApplicationModel.Resources.Core;
-using Windows.ApplicationModel.Core;
 using Windows.Graphics.Imaging;
 using Windows.UI.Notifications;
 
@@ -26,7 +25,7 @@ using PriviFen.Video;
 using PriviFen.Audio;
 using PriviFen.Inputs;
 using PriviFen.Engine;
-using PriviFen.App.Events;
+using static PriviFen.App.Events;
 
 #pragma warning disable 4014
 

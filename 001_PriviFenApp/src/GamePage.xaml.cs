@@ -14,7 +14,6 @@ using Windows.Storage;
 using Windows.Storage.AccessCache;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
-using Windows.Storage.Search;
 using Windows.UI;
 using Windows.UI.Core;
 using Windows.UI.Popups;
@@ -45,6 +44,13 @@ namespace PriviFen.App
 
         private bool ShouldUseBackAsMenu { get; set; }
         private bool IsBackPressed { get; set; }
+
+        public GamePage()
+        {
+            this.InitializeComponent();
+            GameController = GameLoop.Default;
+            this.Loaded += OnGamePageLoaded;
+        }
 
         protected override async void OnNavigatingFrom(NavigatingCancelEventArgs e)
         {
@@ -95,6 +101,7 @@ namespace PriviFen.App
             }
 
             GameController.FpsCalculated += OnFpsCalculated;
+            Events.Settings.RaiseGamePageAddCommands(this, new Events.GamePageAddCommandsEventArgs() { BottomCommandBar = _commandBarBottom });
         }
 
         private async void OnMachineVideoSizeChanged(IOEVideoSource sender, object args)
@@ -107,6 +114,11 @@ namespace PriviFen.App
             if (!string.IsNullOrEmpty(Arguments.BundledGameName))
             {
                 _buttonBundledGame.Content = Arguments.BundledGameName;
+            }
+
+            if (!string.IsNullOrEmpty(Configurations.Default.GamePageAdditonalNotes))
+            {
+                _textNote.Text += "\r\n" + Configurations.Default.GamePageAdditonalNotes;
             }
 
             var licenseInformation = LicenseInformation;

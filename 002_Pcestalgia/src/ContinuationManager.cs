@@ -1,5 +1,4 @@
 using Windows.ApplicationModel.Activation;
-using Windows.Storage.Pickers.Provider;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 
@@ -10,11 +9,22 @@ namespace Pcestalgia
         static int Continue_FileOpenPicker(IContinuationActivatedEventArgs args, Frame rootFrame)
         {
             FileOpenPickerContinuationEventArgs openPickerCont = (FileOpenPickerContinuationEventArgs)args;
+            var page = rootFrame.Content as PriviFen.App.IFileOpenPickerContinuable;
+            if (page != null) page.ContinueFileOpenPicker(openPickerCont);
             return 0;
         }
         static int Continue_FileSavePicker( IContinuationActivatedEventArgs args, Frame rootFrame)
         {
             FileSavePickerContinuationEventArgs savePickerCont = (FileSavePickerContinuationEventArgs)args;
+            var page = rootFrame.Content as PriviFen.App.IFileSavePickerContinuable;
+            if (page != null) page.ContinueFileSavePicker(savePickerCont);
+            return 0;
+        }
+        static int Continue_FolderPicker(IContinuationActivatedEventArgs args, Frame rootFrame)
+        {
+            FolderPickerContinuationEventArgs folderPickerCont = (FolderPickerContinuationEventArgs)args;
+            var page = rootFrame.Content as PriviFen.App.IFolderPickerContinuable;
+            if (page != null) page.ContinueFolderPicker(folderPickerCont);
             return 0;
         }
         static PriviFen.App.GamePage GamePage(Frame rootFrame)
@@ -37,6 +47,9 @@ namespace Pcestalgia
                     case ActivationKind.PickSaveFileContinuation:
                         Continue_FileSavePicker(args, rootFrame);
                         break;
+                    case ActivationKind.PickFolderContinuation:
+                        Continue_FolderPicker(args, rootFrame);
+                        break;
                 }
             }
             else
@@ -52,6 +65,9 @@ namespace Pcestalgia
                                 break;
                             case ActivationKind.PickSaveFileContinuation:
                                 Continue_FileSavePicker(args, rootFrame);
+                                break;
+                            case ActivationKind.PickFolderContinuation:
+                                Continue_FolderPicker(args, rootFrame);
                                 break;
                         }
                     }
