@@ -332,13 +332,17 @@ namespace PriviFen.App
             this.VideoRenderer.SetSize(this.VideoSource.Width, this.VideoSource.Height);
 
             
+            this.MachineControl.RequestEnvironmentVariables -= OnRequestEnvironmentVariables;
             this.MachineControl.RequestEnvironmentVariables += OnRequestEnvironmentVariables;
+            this.AudioRenderer.AudioFormatChanged -= OnAudioRendererFormatChanged;
             this.AudioRenderer.AudioFormatChanged += OnAudioRendererFormatChanged;
             this.AudioRenderer.Initialize();
+            this.InputController.Command -= OnInputCommand;
             this.InputController.Command += OnInputCommand;
             this.InputController.Initialize(CoreWindow.GetForCurrentThread());
             machine.SetInputSource(this.InputController);
             
+            Window.Current.Activated -= OnWindowActivated;
             Window.Current.Activated += OnWindowActivated;
 
             return true;

@@ -43,12 +43,12 @@ namespace Windows.Phone.Shell
         {
             Console.OutputEncoding = Encoding.UTF8;
             Ui.Start();
+            Console.WriteLine("phone: starting the app (commands: screen, tap, select, slide, answer, pick, back, pinch, rotate, deactivate, activate, suspend, resume, wait, tile, quit)");
             OnUi(() =>
             {
                 callback(new ApplicationInitializationCallbackParams());
                 Application.Current.Launch(string.Join(" ", Environment.GetCommandLineArgs().Skip(1)));
             });
-            Console.WriteLine("phone: the app is running (commands: screen, tap, select, slide, answer, pick, back, pinch, rotate, deactivate, activate, suspend, resume, wait, tile, quit)");
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -173,6 +173,7 @@ namespace Windows.Phone.Shell
             IActivatedEventArgs args;
             bool cancel = path.Length == 0;
             if (!cancel) path = Path.GetFullPath(path);
+            if (!cancel && picker.Kind == "save" && Path.GetExtension(path).Length == 0) path += picker.FileTypes.FirstOrDefault();
             if (picker.Kind == "folder")
             {
                 if (!cancel && !Directory.Exists(path)) throw new ShellError("no such folder: " + path);
@@ -288,7 +289,7 @@ namespace Windows.Phone.Shell
         {
             if (element == null || element is UIElement ui && ui.Visibility != Visibility.Visible) yield break;
             yield return element;
-            var children = element is Pivot pivot ? new[] { pivot.SelectedItem } : element is UIElement e ? e.LogicalChildren() : Enumerable.Empty<object>();
+            var children = element is Pivot pivot ? new[] { pivot.SelectedItem } : element is UIElement e && !(e is ButtonBase) ? e.LogicalChildren() : Enumerable.Empty<object>();
             foreach (var child in children.Where(c => c is UIElement))
                 foreach (var visible in Visible(child)) yield return visible;
         }
