@@ -99,6 +99,17 @@ public class JobTests
     }
 
     [Fact]
+    public void RomsPicker_ShowsPlaceholdersWithoutAFolderAndForAnEmptyOne()
+    {
+        using var phone = new Phone();
+        var output = phone.Run("tap browse", "select _pivot 1", "screen", "tap folder", "pick " + phone.Files, "screen");
+
+        var screens = Phone.Screens(output);
+        Assert.Contains("ListView _listViewBrowse: selected -1; items: 0 \"browse\"\n", screens[0]);
+        Assert.Contains("ListView _listViewBrowse: selected -1; items: 0 \"\"\n", screens[1]);
+    }
+
+    [Fact]
     public void PowerAndReset_AskWhileConfirmationsAreOn()
     {
         using var phone = new Phone();

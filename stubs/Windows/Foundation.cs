@@ -115,8 +115,6 @@ namespace Windows.UI
     public static class Colors
     {
         public static Color Black => Color.FromArgb(255, 0, 0, 0);
-        public static Color White => Color.FromArgb(255, 255, 255, 255);
-        public static Color Transparent => Color.FromArgb(0, 255, 255, 255);
         public static Color DarkGreen => Color.FromArgb(255, 0, 100, 0);
         public static Color DarkRed => Color.FromArgb(255, 139, 0, 0);
 
@@ -245,7 +243,6 @@ namespace Windows.Data.Xml.Dom
         private readonly global::System.Xml.XmlNodeList _list;
         internal XmlNodeList(global::System.Xml.XmlNodeList list) { _list = list; }
         public IXmlNode Item(uint index) { return XmlNode.Wrap(_list.Item((int)index)); }
-        public uint Length => (uint)_list.Count;
     }
 
     public sealed class XmlDocument

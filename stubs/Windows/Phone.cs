@@ -47,7 +47,6 @@ namespace Windows.ApplicationModel
     public sealed class SuspendingOperation
     {
         private readonly List<Task> _deferrals = new List<Task>();
-        public DateTimeOffset Deadline { get; } = DateTimeOffset.Now.AddSeconds(5);
         public SuspendingDeferral GetDeferral()
         {
             var done = new TaskCompletionSource<bool>();
@@ -104,7 +103,6 @@ namespace Windows.ApplicationModel.Store
         internal LicenseInformation() { }
         public bool IsActive { get; internal set; } = true;
         public bool IsTrial { get; internal set; } = true;
-        public DateTimeOffset ExpirationDate { get; } = DateTimeOffset.MaxValue;
         public event LicenseChangedEventHandler LicenseChanged;
     }
 
@@ -230,10 +228,9 @@ namespace Windows.UI.ViewManagement
     {
         private static readonly StatusBar Current = new StatusBar();
         public static StatusBar GetForCurrentView() { return Current; }
-        public bool IsVisible { get; private set; } = true;
         public StatusBarProgressIndicator ProgressIndicator { get; } = new StatusBarProgressIndicator();
-        public Task ShowAsync() { IsVisible = true; return Task.CompletedTask; }
-        public Task HideAsync() { IsVisible = false; return Task.CompletedTask; }
+        public Task ShowAsync() { return Task.CompletedTask; }
+        public Task HideAsync() { return Task.CompletedTask; }
     }
 }
 
@@ -281,13 +278,11 @@ namespace Windows.UI.Popups
     /// <summary>Shown by the phone shell; completes with the command the user presses.</summary>
     public sealed class MessageDialog
     {
-        public MessageDialog(string content) : this(content, string.Empty) { }
         public MessageDialog(string content, string title) { Content = content; Title = title; }
         public string Content { get; set; }
         public string Title { get; set; }
         public IList<IUICommand> Commands { get; } = new List<IUICommand>();
         public uint DefaultCommandIndex { get; set; }
-        public uint CancelCommandIndex { get; set; } = uint.MaxValue;
 
         public Task<IUICommand> ShowAsync()
         {

@@ -204,7 +204,7 @@ namespace Windows.Phone.Shell
         private static bool Back()
         {
             var page = CurrentPage;
-            if (_dialog != null) CloseDialog(_dialog.CancelCommandIndex < _dialog.Commands.Count ? _dialog.Commands[(int)_dialog.CancelCommandIndex] : null);
+            if (_dialog != null) CloseDialog(null);
             else if (_picker != null) Pick(string.Empty);
             else if (OpenFlyout != null) OpenFlyout.Hide();
             else if (page?.BottomAppBar != null && page.BottomAppBar.IsOpen) page.BottomAppBar.IsOpen = false;

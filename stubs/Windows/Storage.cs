@@ -38,7 +38,6 @@ namespace Windows.Storage
         internal StorageFile(string path) { Path = global::System.IO.Path.GetFullPath(path); }
         public string Path { get; }
         public string Name => global::System.IO.Path.GetFileName(Path);
-        public string DisplayName => global::System.IO.Path.GetFileNameWithoutExtension(Path);
         public string FileType => global::System.IO.Path.GetExtension(Path);
 
         public static Task<StorageFile> GetFileFromPathAsync(string path)

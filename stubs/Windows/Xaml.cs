@@ -59,7 +59,6 @@ namespace Windows.UI.Xaml
     public class UIElement : DependencyObject
     {
         public Visibility Visibility { get; set; }
-        public double Opacity { get; set; } = 1;
         public ManipulationModes ManipulationMode { get; set; }
         public event ManipulationDeltaEventHandler ManipulationDelta;
 
@@ -73,8 +72,6 @@ namespace Windows.UI.Xaml
         internal Dictionary<string, object> NameScope;
 
         public string Name { get; set; }
-        public object Tag { get; set; }
-        public object DataContext { get; set; }
         public Style Style { get; set; }
         public Thickness Margin { get; set; }
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
@@ -111,8 +108,6 @@ namespace Windows.UI.Xaml
 
         public UIElement Content { get; set; }
         public bool Visible { get; internal set; } = true;
-        public CoreWindow CoreWindow => CoreWindow.Current;
-        public CoreDispatcher Dispatcher => CoreDispatcher.Main;
         public event WindowActivatedEventHandler Activated;
 
         public void Activate()
@@ -221,20 +216,13 @@ namespace Windows.UI.Xaml.Navigation
 
     public sealed class NavigationEventArgs : EventArgs
     {
-        internal NavigationEventArgs(object content, object parameter, Type sourcePageType, NavigationMode mode) { Content = content; Parameter = parameter; SourcePageType = sourcePageType; NavigationMode = mode; }
-        public object Content { get; }
+        internal NavigationEventArgs(object parameter) { Parameter = parameter; }
         public object Parameter { get; }
-        public Type SourcePageType { get; }
-        public NavigationMode NavigationMode { get; }
     }
 
     public sealed class NavigatingCancelEventArgs : EventArgs
     {
-        internal NavigatingCancelEventArgs(object parameter, Type sourcePageType, NavigationMode mode) { Parameter = parameter; SourcePageType = sourcePageType; NavigationMode = mode; }
         public bool Cancel { get; set; }
-        public object Parameter { get; }
-        public Type SourcePageType { get; }
-        public NavigationMode NavigationMode { get; }
     }
 
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
@@ -247,20 +235,12 @@ namespace Windows.UI.Xaml.Controls.Primitives
     public class FlyoutBase : DependencyObject
     {
         public FlyoutPlacementMode Placement { get; set; }
-        public event EventHandler<object> Opened;
-        public event EventHandler<object> Closed;
 
-        public void ShowAt(FrameworkElement placementTarget)
-        {
-            Windows.Phone.Shell.PhoneShell.OpenFlyout = this;
-            Opened?.Invoke(this, null);
-        }
+        public void ShowAt(FrameworkElement placementTarget) { Windows.Phone.Shell.PhoneShell.OpenFlyout = this; }
 
         public void Hide()
         {
-            if (Windows.Phone.Shell.PhoneShell.OpenFlyout != this) return;
-            Windows.Phone.Shell.PhoneShell.OpenFlyout = null;
-            Closed?.Invoke(this, null);
+            if (Windows.Phone.Shell.PhoneShell.OpenFlyout == this) Windows.Phone.Shell.PhoneShell.OpenFlyout = null;
         }
     }
 
@@ -276,7 +256,6 @@ namespace Windows.UI.Xaml.Controls.Primitives
     {
         private bool? _isChecked = false;
         public event RoutedEventHandler Checked;
-        public event RoutedEventHandler Unchecked;
 
         public bool? IsChecked
         {
@@ -287,7 +266,6 @@ namespace Windows.UI.Xaml.Controls.Primitives
                 _isChecked = value;
                 OnCheckedChanged();
                 if (value == true) Checked?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
-                else if (value == false) Unchecked?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
             }
         }
 
@@ -353,9 +331,8 @@ namespace Windows.UI.Xaml.Controls.Primitives
 
 namespace Windows.UI.Xaml.Controls
 {
-    public enum Orientation { Vertical = 0, Horizontal = 1 }
     public enum AppBarClosedDisplayMode { Compact = 0, Minimal = 1, Hidden = 2 }
-    public enum Symbol { Up = 0xE110, Cancel = 0xE10A, Refresh = 0xE149, Folder = 0xE188, OpenFile = 0xE1A5, Shop = 0xE14D, Save = 0xE105, Setting = 0xE115 }
+    public enum Symbol { Up = 0xE110, Cancel = 0xE10A, Refresh = 0xE149, Folder = 0xE188, OpenFile = 0xE1A5, Shop = 0xE14D }
 
     public sealed class SelectionChangedEventArgs : RoutedEventArgs
     {
@@ -370,9 +347,6 @@ namespace Windows.UI.Xaml.Controls
     {
         public bool IsEnabled { get; set; } = true;
         public Brush Background { get; set; }
-        public Brush Foreground { get; set; }
-        public double FontSize { get; set; } = 15;
-        public Thickness Padding { get; set; }
     }
 
     [ContentProperty(Name = "Content")]
@@ -427,7 +401,7 @@ namespace Windows.UI.Xaml.Controls
             var old = Content as Page;
             if (old != null)
             {
-                var navigating = new NavigatingCancelEventArgs(parameter, type, mode);
+                var navigating = new NavigatingCancelEventArgs();
                 old.OnNavigatingFrom(navigating);
                 if (navigating.Cancel) return false;
             }
@@ -441,13 +415,13 @@ namespace Windows.UI.Xaml.Controls
             if (old != null)
             {
                 if (mode == NavigationMode.New) _backStack.Push(new KeyValuePair<Type, object>(old.GetType(), _parameter));
-                old.OnNavigatedFrom(new NavigationEventArgs(page, parameter, type, mode));
+                old.OnNavigatedFrom(new NavigationEventArgs(parameter));
             }
 
             Content = page;
             _parameter = parameter;
             page.Frame = this;
-            var args = new NavigationEventArgs(page, parameter, type, mode);
+            var args = new NavigationEventArgs(parameter);
             Navigated?.Invoke(this, args);
             page.OnNavigatedTo(args);
             Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => { if (Content == page) page.RaiseLoaded(); });
@@ -467,10 +441,7 @@ namespace Windows.UI.Xaml.Controls
 
     public class Grid : Panel { }
 
-    public class StackPanel : Panel
-    {
-        public Orientation Orientation { get; set; }
-    }
+    public class StackPanel : Panel { }
 
     /// <summary>The surface the game's frames are presented to; the shell shows how many and their size.</summary>
     public class SwapChainPanel : Grid
@@ -495,8 +466,6 @@ namespace Windows.UI.Xaml.Controls
         public string Text { get; set; } = string.Empty;
         public TextWrapping TextWrapping { get; set; }
         public TextAlignment TextAlignment { get; set; }
-        public Brush Foreground { get; set; }
-        public double FontSize { get; set; } = 15;
     }
 
     public sealed class ProgressRing : Control
@@ -564,7 +533,6 @@ namespace Windows.UI.Xaml.Controls
     {
         private bool _isOpen;
         public AppBarClosedDisplayMode ClosedDisplayMode { get; set; }
-        public event EventHandler<object> Opened;
         public event EventHandler<object> Closed;
 
         public bool IsOpen
@@ -574,7 +542,7 @@ namespace Windows.UI.Xaml.Controls
             {
                 if (_isOpen == value) return;
                 _isOpen = value;
-                if (value) Opened?.Invoke(this, null); else Closed?.Invoke(this, null);
+                if (!value) Closed?.Invoke(this, null);
             }
         }
     }
@@ -594,7 +562,6 @@ namespace Windows.UI.Xaml.Controls
         private object _itemsSource;
         public ItemCollection Items { get; } = new ItemCollection();
         public DataTemplate ItemTemplate { get; set; }
-        public DataTemplateSelector ItemTemplateSelector { get; set; }
 
         public object ItemsSource
         {
@@ -675,7 +642,6 @@ namespace Windows.UI.Xaml.Controls
 
     public class DataTemplateSelector
     {
-        public DataTemplate SelectTemplate(object item, DependencyObject container) { return SelectTemplateCore(item, container); }
         protected virtual DataTemplate SelectTemplateCore(object item) { return null; }
         protected virtual DataTemplate SelectTemplateCore(object item, DependencyObject container) { return null; }
     }
