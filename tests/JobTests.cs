@@ -132,7 +132,7 @@ public class JobTests
     public void QuickSaveAndLoad_FromTheMenusAndByPinch()
     {
         using var phone = new Phone();
-        var output = phone.Run(Bundled, "tap ...", "tap save", "screen", "tap quick save", "screen",
+        var output = phone.Run("tap ...", "tap settings", "back", Bundled, "tap ...", "tap save", "screen", "tap quick save", "screen",
             "tap ...", "tap load", "tap quick load", "screen",
             "pinch in", "answer Cancel", "wait 2100", "screen", "pinch in", "answer Save", "screen", "pinch out", "answer Load", "screen");
 

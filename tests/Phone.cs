@@ -15,6 +15,7 @@ internal sealed class Phone : IDisposable
 {
     private Process _process;
     private BlockingCollection<string> _lines;
+    private readonly StringBuilder _errors = new StringBuilder();
 
     public string LocalFolder { get; } = Directory.CreateTempSubdirectory("phone").FullName;
     public string Files { get; } = Directory.CreateTempSubdirectory("games").FullName;
@@ -23,13 +24,15 @@ internal sealed class Phone : IDisposable
     {
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Pcestalgia.dll"))
         {
-            RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8,
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8,
         };
         start.Environment["PHONE_LOCAL_FOLDER"] = LocalFolder;
         var lines = _lines = new BlockingCollection<string>();
         _process = Process.Start(start);
         _process.OutputDataReceived += (s, e) => { if (e.Data == null) lines.CompleteAdding(); else lines.Add(e.Data); };
+        _process.ErrorDataReceived += (s, e) => { lock (_errors) _errors.AppendLine(e.Data); };
         _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
     }
 
     /// <summary>Types the commands, then looks at the tile, and returns what they printed.</summary>
@@ -51,6 +54,8 @@ internal sealed class Phone : IDisposable
         foreach (var command in commands) _process.StandardInput.WriteLine(command);
         _process.StandardInput.Close();
         Assert.True(_process.WaitForExit(60000), "the app did not close");
+        _process.WaitForExit();
+        lock (_errors) Assert.DoesNotContain("Unhandled exception", _errors.ToString());
         return string.Join("\n", _lines.GetConsumingEnumerable());
     }
 
