@@ -80,12 +80,16 @@ public class JobTests
         phone.Game("b.pce", 100, first: 3);
         phone.Game("sub/c.pce", 100);
         File.WriteAllText(Path.Combine(phone.Files, "notes.txt"), "not a game");
+        var removedFolder = Directory.CreateTempSubdirectory("gone").FullName;
         var output = phone.Run(
             "tap browse", "tap cancel", "screen",
             "tap browse", "back", "screen",
             "tap browse", "tap folder", "pick " + phone.Files, "screen",
             "select _listViewBrowse 0", "screen", "tap up", "screen",
-            "select _listViewBrowse 1", "wait 200", "screen");
+            "select _listViewBrowse 1", "wait 200", "screen",
+            "tap ...", "tap browse", "tap folder", "pick " + removedFolder);
+        Directory.Delete(removedFolder);
+        var afterRemoval = phone.Run("tap ...", "tap browse", "select _pivot 1", "screen");
 
         var screens = Phone.Screens(output);
         Assert.All(screens.Take(2), s => Assert.StartsWith("GamePage", s));
@@ -96,6 +100,7 @@ public class JobTests
         Assert.Contains("[up]", screens[3]);
         Assert.Contains("items: 0 \"sub/\", 1 \"b.pce\"\n", screens[4]);
         Assert.Contains("frames presented, 320x240", screens[5]);
+        Assert.Contains("ListView _listViewBrowse: selected -1; items: 0 \"browse\"\n", afterRemoval);
     }
 
     [Fact]
@@ -158,6 +163,8 @@ public class JobTests
         var again = phone.Send("wait 100", "tap ...", "tap save", "screen", "tap save");
         var resaved = File.ReadAllBytes(state);
         var loaded = phone.Send("tap ...", "tap load", "tap load from...", "pick " + state, "wait 100", "screen");
+        File.Delete(state);
+        var removed = phone.Send("tap ...", "tap save", "tap save", "wait 100", "screen", "wait 100", "screen");
         phone.Quit();
 
         Assert.NotEmpty(saved);
@@ -165,6 +172,7 @@ public class JobTests
         Assert.NotEqual(saved, resaved);
         Assert.Contains("picker: choose a file of .pcess to Load", loaded);
         Assert.True(Phone.Frames(loaded)[0] > 0);
+        Assert.True(Phone.Frames(removed)[1] > Phone.Frames(removed)[0], removed);
     }
 
     [Fact]

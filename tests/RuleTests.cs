@@ -85,7 +85,7 @@ public class RuleTests
         var folder = Directory.CreateTempSubdirectory("games").FullName;
         File.WriteAllBytes(Path.Combine(folder, "big.pce"), new byte[101]);
         File.WriteAllBytes(Path.Combine(folder, "game.pce"), new byte[100]);
-        foreach (var (name, entry, size) in new[] { ("big.zip", "a.bin", 5000), ("empty.zip", "a.txt", 10) })
+        foreach (var (name, entry, size) in new[] { ("big.zip", "a.bin", 5000), ("empty.zip", "a.txt", 10), ("small.zip", "a.pce", 50) })
             using (var zip = ZipFile.Open(Path.Combine(folder, name), ZipArchiveMode.Create))
             using (var stream = zip.CreateEntry(entry).Open())
                 stream.Write(new byte[size].Select((b, i) => (byte)i).ToArray());
@@ -106,9 +106,16 @@ public class RuleTests
             PceMachine.Default.Power(true);
             Assert.True(await loop.TemporarySaveAsync());
             Assert.True(await loop.TemporaryLoadAsync());
+
+            Configurations.Default.ShouldLoadGameInMemory = false;
+            Assert.False(await loop.LoadGameAsync(file("empty.zip"), false));
+            Assert.True(await loop.LoadGameAsync(file("game.pce"), false));
+            Assert.True(await loop.LoadGameAsync(file("small.zip"), false));
+            Assert.Equal(50, new FileInfo(Path.Combine(ApplicationData.Current.LocalFolder.Path, "temp.pce")).Length);
         }
         finally
         {
+            Configurations.Default.ShouldLoadGameInMemory = true;
             PceMachine.Default.Power(false);
             loop.Stop();
         }

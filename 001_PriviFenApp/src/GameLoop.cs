@@ -411,7 +411,8 @@ namespace PriviFen.App
                             await archived.DeleteAsync();
                         }
                         catch {}
-                        var temp = await ApplicationData.Current.LocalFolder.CreateFileAsync("temp" + gameFileType, CreationCollisionOption.OpenIfExists);
+                        if (gameBuffer == null) { return false; }
+                        var temp = await ApplicationData.Current.LocalFolder.CreateFileAsync("temp" + gameFileType, CreationCollisionOption.ReplaceExisting);
                         using (var stream = await temp.OpenStreamForWriteAsync())
                         {
                             await stream.WriteAsync(gameBuffer.ToArray(), 0, (int)gameBuffer.Length);
@@ -1002,7 +1003,7 @@ namespace PriviFen.App
                 IBuffer state = await this.ReadSaveStateFromStorageFileAsync(file);
                 if (state == null) { return false; }
                 
-                this.MachineControl.LoadState(state);
+                lock (this) { this.MachineControl.LoadState(state); }
                 ret = true;
             }
 
@@ -1013,7 +1014,8 @@ namespace PriviFen.App
         #region Save State to File
         public async Task<bool> SaveStateAsync(IStorageFile storageFile)
         {
-            IBuffer state = this.MachineControl.SaveState();
+            IBuffer state;
+            lock (this) { state = this.MachineControl.SaveState(); }
             if (state == null) { return false; }
                 
             return await this.WriteSaveStateToStorageFileAsync(storageFile, state);
@@ -1024,7 +1026,7 @@ namespace PriviFen.App
             IBuffer state = await this.ReadSaveStateFromStorageFileAsync(storageFile);
             if (state == null) { return false; }
 
-            this.MachineControl.LoadState(state);
+            lock (this) { this.MachineControl.LoadState(state); }
             return true;
         }
         #endregion

@@ -247,8 +247,7 @@ namespace PriviFen.App
             var bLoaded = false;
             try
             {
-                bLoaded = true;
-                await GameController.LoadInternalStates();
+                bLoaded = await GameController.LoadInternalStates();
             }
             catch
             {
@@ -391,12 +390,11 @@ namespace PriviFen.App
 
             Pause();
             var recentList = StorageApplicationPermissions.MostRecentlyUsedList;
-            var storageFile = await recentList.GetFileAsync(FileAccessTokenSaveState);
-            var bSaved = await GameController.SaveStateAsync(storageFile);
-            if (bSaved)
-            {
-                Resume();
-            }
+            StorageFile storageFile = null;
+            try { storageFile = await recentList.GetFileAsync(FileAccessTokenSaveState); }
+            catch { storageFile = null; }
+            var bSaved = storageFile != null && await GameController.SaveStateAsync(storageFile);
+            Resume();
         }
 
         private async void OnPurchaseClick(object sender, RoutedEventArgs e)
@@ -602,7 +600,7 @@ namespace PriviFen.App
             UpdateBottomAppBarButtons();
             _contentLoading.Visibility = Visibility.Collapsed;
 
-            return true;
+            return bLoaded;
         }
 
         public async void ContinueFileSavePicker(FileSavePickerContinuationEventArgs args)
@@ -634,8 +632,8 @@ namespace PriviFen.App
                 }
 
                 UpdateBottomAppBarButtons();
-                Resume();
             }
+            Resume();
         }
 
         private async void OnCommandExecuted(object sender, OECommandEvent e)

@@ -56,7 +56,14 @@ namespace PriviFen.App
 				return null;
 			}
 
-			return await StorageFolder.GetFolderFromPathAsync(Configurations.Default.AppGameFolderPath);
+			try
+			{
+				return await StorageFolder.GetFolderFromPathAsync(Configurations.Default.AppGameFolderPath);
+			}
+			catch (Exception)
+			{
+				return null;
+			}
 		}
 		#endregion
 
@@ -190,7 +197,7 @@ namespace PriviFen.App
 					StorageFile file = await recentFiles.GetFileAsync(entry.Token);
 					if (file != null)
 					{
-						if (this.Arguments.FileTypes.Contains(file.FileType))
+						if (this.Arguments.FileTypes.Any(t => t.Equals(file.FileType, StringComparison.OrdinalIgnoreCase)))
 						{
 							items.Add(file);
 						}
@@ -212,6 +219,11 @@ namespace PriviFen.App
 
 		private void OnListViewRecentSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
+			if (this._listViewRecent.SelectedItem == null)
+			{
+				return;
+			}
+
 			StorageFile file = this._listViewRecent.SelectedItem as StorageFile;
 			this.Dismiss(file);
 		}
