@@ -393,7 +393,7 @@ namespace PriviFen.App
             StorageFile storageFile = null;
             try { storageFile = await recentList.GetFileAsync(FileAccessTokenSaveState); }
             catch { storageFile = null; }
-            var bSaved = storageFile != null && await GameController.SaveStateAsync(storageFile);
+            if (storageFile != null) { await GameController.SaveStateAsync(storageFile); }
             Resume();
         }
 
