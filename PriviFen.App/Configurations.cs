@@ -15,11 +15,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Windows.Storage;
 using Windows.System;
 using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
-using SPFoundations = Windows.Foundation.Collections;
-using SPStorage = Windows.Storage;
 
 namespace PriviFen.App {
     /// <summary>
@@ -137,14 +136,14 @@ namespace PriviFen.App {
         /// </summary>
         public string FileAccessTokenCurrentGame {
             get {
-                var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                var currentValues = ApplicationData.Current.LocalSettings.Values;
                 if (currentValues.ContainsKey(kConfigDataFileAccessTokenCurrentGame)) {
                     return currentValues[kConfigDataFileAccessTokenCurrentGame] as string;
                 }
                 return null;
             }
             set {
-                var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                var currentValues = ApplicationData.Current.LocalSettings.Values;
                 // Assigning null deletes the key instead of storing a null, so the getter's
                 // ContainsKey check then fails and it returns null.
                 if (value == null) {
@@ -166,7 +165,7 @@ namespace PriviFen.App {
         public bool ShouldRunInBackground  {
             get {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     if (currentValues.ContainsKey(kConfigGeneralRunInBackground)) {
                         return (bool)currentValues[kConfigGeneralRunInBackground];
                     }
@@ -176,7 +175,7 @@ namespace PriviFen.App {
             }
             set {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     currentValues[kConfigGeneralRunInBackground] = value;
                 } catch {
                 }
@@ -190,7 +189,7 @@ namespace PriviFen.App {
         public bool ShouldAskForConfirmation {
             get {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     if (currentValues.ContainsKey(kConfigGeneralAskForConfirmation)) {
                         return (bool)currentValues[kConfigGeneralAskForConfirmation];
                     }
@@ -201,7 +200,7 @@ namespace PriviFen.App {
             }
             set {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     currentValues[kConfigGeneralAskForConfirmation] = value;
                 } catch {
                 }
@@ -216,7 +215,7 @@ namespace PriviFen.App {
         public bool IsOrienationRotated {
             get {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     if (currentValues.ContainsKey(kConfigAppOrientation)) {
                         return (bool)currentValues[kConfigAppOrientation];
                     }
@@ -226,7 +225,7 @@ namespace PriviFen.App {
             }
             set {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     currentValues[kConfigAppOrientation] = value;
                 } catch { 
                 }
@@ -240,7 +239,7 @@ namespace PriviFen.App {
         public bool HasGameCrashed {
             get {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     if (currentValues.ContainsKey(kConfigGeneralHasGameCrashed)) {
                         return (bool)currentValues[kConfigGeneralHasGameCrashed];
                     }
@@ -250,7 +249,7 @@ namespace PriviFen.App {
             }
             set {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     currentValues[kConfigGeneralHasGameCrashed] = value;
                 } catch { 
                 }
@@ -267,7 +266,7 @@ namespace PriviFen.App {
         public string AppSaveStateFolderPath {
             get {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     if (currentValues.ContainsKey(kConfigAppSaveStateFolderPath)) {
                         return (string)currentValues[kConfigAppSaveStateFolderPath];
                     }
@@ -276,7 +275,7 @@ namespace PriviFen.App {
             }
             set {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     currentValues[kConfigAppSaveStateFolderPath] = value;
                 } catch {
                 }
@@ -289,7 +288,7 @@ namespace PriviFen.App {
         public string AppGameFolderPath {
             get {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     if (currentValues.ContainsKey(kConfigAppGameFolderPath)) {
                         return (string)currentValues[kConfigAppGameFolderPath];
                     }
@@ -298,7 +297,7 @@ namespace PriviFen.App {
             }
             set {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     currentValues[kConfigAppGameFolderPath] = value;
                 } catch {
                 }
@@ -331,7 +330,7 @@ namespace PriviFen.App {
         /// </summary>
         public int SkipFrames {
             get {
-                var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                var currentValues = ApplicationData.Current.LocalSettings.Values;
                 if (currentValues.ContainsKey(kConfigVideoSkipFrames)) {
                     int v = (int)currentValues[kConfigVideoSkipFrames];
                     if (v < 0) v = 0;
@@ -341,7 +340,7 @@ namespace PriviFen.App {
                 return 0;
             }
             set {
-                var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                var currentValues = ApplicationData.Current.LocalSettings.Values;
                 // Zero or a negative value removes the key rather than storing it, which the
                 // getter then reports as 0 through its missing-key branch.
                 if (value <= 0) {
@@ -406,7 +405,7 @@ namespace PriviFen.App {
             // assigned back. A line without a second non-empty part is skipped; if a value itself
             // contains a pipe, only the text before it is kept.
             get {
-                var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                var currentValues = ApplicationData.Current.LocalSettings.Values;
                 string mappingText = currentValues[kConfigControlGamepadHidKnownDeviceMappings] as string;
                 Dictionary<string, string> mappings = new Dictionary<string, string>();
                 if (!string.IsNullOrEmpty(mappingText)) {
@@ -434,7 +433,7 @@ namespace PriviFen.App {
             // string, which the getter reads back as an empty dictionary. For example, one entry
             // with key k and value 1,2 is written as k|1,2 followed by a newline.
             set {
-                var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                var currentValues = ApplicationData.Current.LocalSettings.Values;
                 var sb = new StringBuilder();
                 if (value != null) {
                     foreach (var mapping in value) {
@@ -458,7 +457,7 @@ namespace PriviFen.App {
         }
 
         private int GetConfigurationAsInt32(string name, int defaultValue) {
-            var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+            var currentValues = ApplicationData.Current.LocalSettings.Values;
             if (currentValues.ContainsKey(name)) {
                 // Unlike the write-through bool properties there is no try here, so a stored value
                 // that is not a boxed int makes this cast throw to the caller.
@@ -472,7 +471,7 @@ namespace PriviFen.App {
         /// Writes at once; used by the HID order setter.
         /// </summary>
         private void SetConfiguration(string name, int value) {
-            var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+            var currentValues = ApplicationData.Current.LocalSettings.Values;
             currentValues[name] = value;
         }
         #endregion
@@ -484,7 +483,7 @@ namespace PriviFen.App {
         public bool PhoneUseBackAsMenu {
             get {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     if (currentValues.ContainsKey(kConfigPhoneUseBackButtonAsMenuButton)) {
                         return (bool)currentValues[kConfigPhoneUseBackButtonAsMenuButton];
                     }
@@ -496,7 +495,7 @@ namespace PriviFen.App {
             set
             {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     currentValues[kConfigPhoneUseBackButtonAsMenuButton] = value;
                 } catch {
                 }
@@ -633,7 +632,7 @@ namespace PriviFen.App {
         /// same keys back.
         /// </summary>
         public void Save() {
-            var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+            var currentValues = ApplicationData.Current.LocalSettings.Values;
             //
             // general
             //
@@ -742,7 +741,7 @@ namespace PriviFen.App {
         /// unexpected type throws out of Load and leaves the settings after it unread.
         /// </summary>
         public void Load() {
-            var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+            var currentValues = ApplicationData.Current.LocalSettings.Values;
             //
             // general
             //
@@ -1381,7 +1380,7 @@ namespace PriviFen.App {
         public string GamepadKeyboardMappings {
             get {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     if (currentValues.ContainsKey(kConfigControlGamePadsKeyboardMappings)) {
                         return (string)currentValues[kConfigControlGamePadsKeyboardMappings];
                     }
@@ -1393,7 +1392,7 @@ namespace PriviFen.App {
             }
             set {
                 try {
-                    var currentValues = SPStorage.ApplicationData.Current.LocalSettings.Values;
+                    var currentValues = ApplicationData.Current.LocalSettings.Values;
                     currentValues[kConfigControlGamePadsKeyboardMappings] = value;
                 } catch {
                 }
