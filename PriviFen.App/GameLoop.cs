@@ -119,9 +119,9 @@ namespace PriviFen.App
             double timeNextFrame = 0;
             
             double msecPerFrame = (1000.0 / ExpectedFrameRate); 
-            double tor = ExpectedFrameRateTorolence;
+            double tolerance = ExpectedFrameRateTorolence;
             
-            double tresshold = tor * msecPerFrame;
+            double threshold = tolerance * msecPerFrame;
             int frameCounter = 0;
                        
             FramesPerSecond = 0D;
@@ -142,13 +142,13 @@ namespace PriviFen.App
                         frameCounter++;
 
                         timeNextFrame += msecPerFrame;
-                        for (int loop = _maxFrameSkipping; loop > 0 && ((_stopWatcher.ElapsedMilliseconds - timeNextFrame) > (tresshold)); loop--)
+                        for (int loop = _maxFrameSkipping; loop > 0 && ((_stopWatcher.ElapsedMilliseconds - timeNextFrame) > (threshold)); loop--)
                         {
                             var frameTime1 = _stopWatcher.ElapsedMilliseconds;
                             this.DoRunLoop(true);
                             var frameTime2 = _stopWatcher.ElapsedMilliseconds;
 
-                            tresshold = msecPerFrame - frameTime2 + frameTime1;
+                            threshold = msecPerFrame - frameTime2 + frameTime1;
 
                             timeNextFrame += msecPerFrame;
                             frameCounter++;
@@ -162,7 +162,7 @@ namespace PriviFen.App
 
                             _stopWatcher.Reset();
 
-                            tresshold = tor * msecPerFrame;   
+                            threshold = tolerance * msecPerFrame;   
                         }
                     }
                     catch { }
@@ -180,9 +180,9 @@ namespace PriviFen.App
             double timeNextFrame = 0;
             
             double msecPerFrame = (1000.0 / ExpectedFrameRate); 
-            double tor = ExpectedFrameRateTorolence;
+            double tolerance = ExpectedFrameRateTorolence;
             
-            double tresshold = tor * msecPerFrame;
+            double threshold = tolerance * msecPerFrame;
 
             var fpsWatcher = new Stopwatch();
             fpsWatcher.Restart();
@@ -215,13 +215,13 @@ namespace PriviFen.App
                         fpsCounter++;
 
                         timeNextFrame += msecPerFrame;
-                        for (int loop = _maxFrameSkipping; loop > 0 && ((_stopWatcher.ElapsedMilliseconds - timeNextFrame) > (tresshold)); loop--)
+                        for (int loop = _maxFrameSkipping; loop > 0 && ((_stopWatcher.ElapsedMilliseconds - timeNextFrame) > (threshold)); loop--)
                         {
                             var frameTime1 = _stopWatcher.ElapsedMilliseconds;
                             this.DoRunLoop(true);
                             var frameTime2 = _stopWatcher.ElapsedMilliseconds;
 
-                            tresshold = msecPerFrame - frameTime2 + frameTime1;
+                            threshold = msecPerFrame - frameTime2 + frameTime1;
 
                             timeNextFrame += msecPerFrame;
                             frameCounter++;
@@ -236,7 +236,7 @@ namespace PriviFen.App
 
                             _stopWatcher.Reset();
 
-                            tresshold = tor * msecPerFrame;   
+                            threshold = tolerance * msecPerFrame;   
                         }
                     }
                     catch { }
@@ -361,8 +361,7 @@ namespace PriviFen.App
             var file = await candidate.GetValueAsFileAsync();
             if (file != null)
             {
-                var ret = await this.LoadGameAsync(file, false);
-                return ret;
+                return await this.LoadGameAsync(file, false);
             }
             
             return false;
@@ -524,9 +523,7 @@ namespace PriviFen.App
                             buff);
                     }
                     await encoder.FlushAsync();
-                    encoder = null;
                     stream.Dispose();
-                    file = null;
 
                     return true;
                 }
@@ -602,7 +599,7 @@ namespace PriviFen.App
                     Configurations.Default.HasGameCrashed = false;
                       
                     // remove live tile
-                    this.ClearLiveTileAsync();
+                    this.ClearLiveTile();
 
                     //remove screen remains
                     this.VideoRenderer.Clear();
@@ -666,8 +663,8 @@ namespace PriviFen.App
             {
                 if(this.MachineControl.IsPowerOn)
                 {
-                    var saveResult = await this.TemporarySaveAsync();
-                    var liveTileResult = await this.UpdateLiveTileAsync();
+                    await this.TemporarySaveAsync();
+                    await this.UpdateLiveTileAsync();
                 }
                 else
                 {
@@ -692,7 +689,7 @@ namespace PriviFen.App
                 this.Start();
             }
              
-            var result = await this.TemporaryLoadAsync();
+            await this.TemporaryLoadAsync();
             return true;
         }
         #endregion
@@ -739,7 +736,7 @@ namespace PriviFen.App
         #endregion
 
         #region Live Tile
-        private void ClearLiveTileAsync()
+        private void ClearLiveTile()
         {
             var updater = TileUpdateManager.CreateTileUpdaterForApplication();
             updater.Clear();
@@ -795,7 +792,7 @@ namespace PriviFen.App
             return false;
         }
         
-        private async Task<bool> PromptToConfirmzPinchAction(OEInputCommands command)
+        private async Task<bool> PromptToConfirmPinchAction(OEInputCommands command)
         {
             if (!Configurations.Default.ShouldAskForConfirmation) { return true; }
 
@@ -820,8 +817,8 @@ namespace PriviFen.App
             dialog.Commands.Add(new UICommand(ok, null));
             dialog.Commands.Add(new UICommand("Cancel", null));
             
-            var command2 = await dialog.ShowAsync();
-            if (command2 == null || command2.Label != ok) { return false; }
+            var answer = await dialog.ShowAsync();
+            if (answer == null || answer.Label != ok) { return false; }
             
             return true;
         }
@@ -863,18 +860,16 @@ namespace PriviFen.App
             {
                 
                 case OEInputCommands.Reset:
-                    var ret = await this.ResetAsync();
+                    await this.ResetAsync();
                     break;
                 case OEInputCommands.QuickLoadState:
-                    var check = await this.PromptToConfirmzPinchAction(args.Command);
-                    if (check == true)
+                    if (await this.PromptToConfirmPinchAction(args.Command))
                     { 
                         await this.QuickLoadStateAsync();
                     }
                     break;
                 case OEInputCommands.QuickSaveState:
-                    check = await this.PromptToConfirmzPinchAction(args.Command);
-                    if (check == true)
+                    if (await this.PromptToConfirmPinchAction(args.Command))
                     { 
                         await this.QuickSaveStateAsync();
                     }
