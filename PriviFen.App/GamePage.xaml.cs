@@ -67,8 +67,7 @@ namespace PriviFen.App
             GameController.FpsCalculated -= OnFpsCalculated;
             GameController.Stop();
 
-            var machine = Machine;
-            machine.VideoSizeChanged -= OnMachineVideoSizeChanged;
+            Machine.VideoSizeChanged -= OnMachineVideoSizeChanged;
 
             base.OnNavigatingFrom(e);
         }
@@ -87,12 +86,11 @@ namespace PriviFen.App
 
             HardwareButtons.BackPressed += OnHardwareButtonsBackPressed;
             GameController.CommandExecuted += OnCommandExecuted;
-            var machine = Machine;
-            machine.VideoSizeChanged += OnMachineVideoSizeChanged;
+            Machine.VideoSizeChanged += OnMachineVideoSizeChanged;
 
             if (Arguments != null)
             {
-                GameController.VideoRenderer.SetVideoSource((IOEVideoSource)Arguments.Machine);
+                GameController.VideoRenderer.SetVideoSource(Arguments.Machine);
                 GameController.VideoRenderer.Add(GameController.InputTouchpad);
                 GameController.VideoRenderer.SetSwapChainPanel(_swapChainPanel);
                 GameController.Initialize(Arguments);
@@ -146,7 +144,7 @@ namespace PriviFen.App
 
                 if (storageFile != null)
                 {
-                    var result = await LoadGameFromStorageFile(storageFile);
+                    await LoadGameFromStorageFile(storageFile);
                     UpdateBottomAppBarButtons();
                 }
                 else
@@ -272,7 +270,7 @@ namespace PriviFen.App
         }
 
 
-        private void OnBrowseClick0(object sender, RoutedEventArgs e)
+        private void OnBrowseFileClick(object sender, RoutedEventArgs e)
         {
             Pause();
             var openPicker = new FileOpenPicker();
