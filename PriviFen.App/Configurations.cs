@@ -461,8 +461,7 @@ namespace PriviFen.App {
             if (currentValues.ContainsKey(name)) {
                 // Unlike the write-through bool properties there is no try here, so a stored value
                 // that is not a boxed int makes this cast throw to the caller.
-                int r = (int)currentValues[name];
-                return r;
+                return (int)currentValues[name];
             }
             return defaultValue;
         }
@@ -608,7 +607,10 @@ namespace PriviFen.App {
 
             // Default numbers for a customised gamepad layout; Reset only stores them here and
             // does not copy them into GamepadMapping1P or GamepadMapping2P.
-            GamepadDefaultCustomizedMappings = new int[]{ 1,2,4,8,32,16,4096,8192,16384,32768};
+            GamepadDefaultCustomizedMappings = new int[]{
+                (int)OEGamepadButtons.Up, (int)OEGamepadButtons.Down, (int)OEGamepadButtons.Left, (int)OEGamepadButtons.Right,
+                (int)OEGamepadButtons.Select, (int)OEGamepadButtons.Start,
+                (int)OEGamepadButtons.A, (int)OEGamepadButtons.B, (int)OEGamepadButtons.X, (int)OEGamepadButtons.Y};
 
             TouchpadEnabled = true;
             TouchpadFlipped = false;
@@ -1076,31 +1078,29 @@ namespace PriviFen.App {
             // Reading KeyboardCustomization1P parses the stored text each time; an empty array
             // means no custom keys, and the Custom1P mappings are then left as they were.
             if (KeyboardCustomization1P != null && KeyboardCustomization1P.Length > 0) {
-                keyboardCustomizations = null;
                 preset = OEKeyboardMappingPresets.Custom1P;
 
                 // The first GameButtons.Length keys go to the normal buttons and the rest to the
                 // turbo buttons. With 8 game buttons and 10 stored keys, keys 0–7 map to Up
                 // through A and keys 8–9 to the two turbo buttons; with only 5 keys, Take yields 5
                 // and Skip yields none.
-                keyboardCustomizations = KeyboardCustomization1P.Take(PriviFen.App.Configurations.Default.GameButtons.Length).ToArray();
+                keyboardCustomizations = KeyboardCustomization1P.Take(Configurations.Default.GameButtons.Length).ToArray();
                 // Button lists come from the shared Default instance, not from this one, so
                 // changes to another instance's GameButtons do not affect this split.
-                controlKeyboard.SetInputGameCommandMappings(preset, keyboardCustomizations, PriviFen.App.Configurations.Default.GameButtons);
+                controlKeyboard.SetInputGameCommandMappings(preset, keyboardCustomizations, Configurations.Default.GameButtons);
 
-                keyboardCustomizations = KeyboardCustomization1P.Skip(PriviFen.App.Configurations.Default.GameButtons.Length).ToArray();
-                controlKeyboard.SetTurboGameCommandMappings(preset, keyboardCustomizations, PriviFen.App.Configurations.Default.GameTurboButtons);
+                keyboardCustomizations = KeyboardCustomization1P.Skip(Configurations.Default.GameButtons.Length).ToArray();
+                controlKeyboard.SetTurboGameCommandMappings(preset, keyboardCustomizations, Configurations.Default.GameTurboButtons);
             }
 
             if (KeyboardCustomization2P != null && KeyboardCustomization2P.Length > 0) {
-                keyboardCustomizations = null;
                 preset = OEKeyboardMappingPresets.Custom2P;
 
                 // Player 2 is split exactly as player 1, under the Custom2P preset.
-                keyboardCustomizations = KeyboardCustomization2P.Take(PriviFen.App.Configurations.Default.GameButtons.Length).ToArray();
-                controlKeyboard.SetInputGameCommandMappings(preset, keyboardCustomizations, PriviFen.App.Configurations.Default.GameButtons);
-                keyboardCustomizations = KeyboardCustomization2P.Skip(PriviFen.App.Configurations.Default.GameButtons.Length).ToArray();
-                controlKeyboard.SetTurboGameCommandMappings(preset, keyboardCustomizations, PriviFen.App.Configurations.Default.GameTurboButtons);
+                keyboardCustomizations = KeyboardCustomization2P.Take(Configurations.Default.GameButtons.Length).ToArray();
+                controlKeyboard.SetInputGameCommandMappings(preset, keyboardCustomizations, Configurations.Default.GameButtons);
+                keyboardCustomizations = KeyboardCustomization2P.Skip(Configurations.Default.GameButtons.Length).ToArray();
+                controlKeyboard.SetTurboGameCommandMappings(preset, keyboardCustomizations, Configurations.Default.GameTurboButtons);
             }
 
             // Called once after both players' custom mappings and presets are set.
@@ -1116,8 +1116,7 @@ namespace PriviFen.App {
             // an empty dictionary and no devices are mapped.
             Dictionary<string, string> hidMappings = HIDGamepadMappings;
 
-            foreach (var kv in hidMappings) {
-                var mapping = kv;
+            foreach (var mapping in hidMappings) {
                 var mappings = new List<int>();
                 int n = 0;
                 // Each value is a comma list of numbers; entries that fail to parse or are
