@@ -204,9 +204,9 @@ namespace PriviFen.App
 
 
             
-            _switchTouchpadPlayer.IsOn = InputTouchpad.PlayerMappingOrder == OETouchpadPlayerMappingOrders.P1P2Order ? true : false;
+            _switchTouchpadPlayer.IsOn = InputTouchpad.PlayerMappingOrder == OETouchpadPlayerMappingOrders.P1P2Order;
 
-            _switchTouchpadHandedness.IsOn = InputTouchpad.IsHorizontalFlipped ? false : true;
+            _switchTouchpadHandedness.IsOn = !InputTouchpad.IsHorizontalFlipped;
 
 
             if (Configurations.Default.TouchpadControlButtonStylesValueConverter != null)
@@ -421,7 +421,7 @@ namespace PriviFen.App
 
         private void OnSwitchTouchpadHandednessToggled(object sender, RoutedEventArgs e)
         {
-            Configurations.Default.TouchpadFlipped = _switchTouchpadHandedness.IsOn ? false : true;
+            Configurations.Default.TouchpadFlipped = !_switchTouchpadHandedness.IsOn;
 
             Configurations.Default.CommitControls();
             Configurations.Default.Save();
@@ -431,13 +431,13 @@ namespace PriviFen.App
         {
             switch (_cbTouchpadActionButtons.SelectedIndex)
             {
-                case 2:
+                case (int)OETouchpadActionButtonStyles.Action3:
                     Configurations.Default.TouchpadActionButtonStyle = OETouchpadActionButtonStyles.Action3;
                     break;
-                case 1:
+                case (int)OETouchpadActionButtonStyles.Action2:
                     Configurations.Default.TouchpadActionButtonStyle = OETouchpadActionButtonStyles.Action2;
                     break;
-                case 0:
+                case (int)OETouchpadActionButtonStyles.Action1:
                 default:
                     Configurations.Default.TouchpadActionButtonStyle = OETouchpadActionButtonStyles.Action1;
                     break;
