@@ -114,16 +114,14 @@ namespace Pcestalgia
 
                 try
                 {
-                    StorageFolder saveRamFolder = null;
-                    saveRamFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync("sram", CreationCollisionOption.OpenIfExists);
+                    StorageFolder saveRamFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync("sram", CreationCollisionOption.OpenIfExists);
                     launchArguments.EnvironmentVariables["saveRamDirectory"] = saveRamFolder.Path;
                 }
                 catch {  }
 
                 try
                 {
-                    StorageFolder savesFolder = null;
-                    savesFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync("SAVES", CreationCollisionOption.OpenIfExists);
+                    StorageFolder savesFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync("SAVES", CreationCollisionOption.OpenIfExists);
                     launchArguments.EnvironmentVariables["systemDirectory"] = savesFolder.Path;
                 }
                 catch { }
