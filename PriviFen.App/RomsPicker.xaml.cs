@@ -16,7 +16,7 @@ namespace PriviFen.App
 {
 	public sealed partial class RomsPicker : Page, IFileOpenPickerContinuable, IFolderPickerContinuable
 	{
-		#region Construtors
+		#region Constructors
 		public RomsPicker()
 		{
 			this.InitializeComponent();
