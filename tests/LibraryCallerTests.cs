@@ -7,7 +7,7 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Xunit;
 
-/// <summary>Job 15: an app of its own that uses the library's hooks, run in the phone shell.</summary>
+/// <summary>An app of its own that uses the library's hooks, run in the phone shell.</summary>
 [Collection("in process")]
 public class LibraryCallerTests
 {
